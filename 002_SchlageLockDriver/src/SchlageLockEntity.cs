@@ -4,7 +4,6 @@ using System.Linq;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.DeviceDrivers.SDK.EntityModel.Attributes;
-using Crestron.DeviceDrivers.SDK.EntityModel.Enums;
 using Crestron.DeviceDrivers.SDK;
 using SchlageLockDriver.Definitions;
 using SchlageLockDriver.Models;
