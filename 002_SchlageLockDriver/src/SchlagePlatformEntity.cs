@@ -768,7 +768,7 @@ namespace SchlageLockDriver
                     DriverId = LicenseDriverId,
                     DriverVersion = GetDriverVersion(),
                     ProcessorMac = _processorMac,
-                    ApiBaseUrl = LicenseApiBaseUrl,
+                    ApiBaseUrl = Environment.GetEnvironmentVariable("SCHLAGE_LICENSE_API_URL") ?? LicenseApiBaseUrl,
                     RsaPublicKeyXml = LicenseKeys.RsaPublicKey,
                     OfflineKeySecret = LicenseKeys.GetOfflineSecret(),
                     StoragePath = LicenseStoragePath,

@@ -1,0 +1,56 @@
+using System.IO;
+using Crestron.SimplSharp;
+using Xunit;
+
+namespace Tests
+{
+    public class DriverStartTests
+    {
+        [Fact]
+        public void Start_FreshInstall_PushesTrialAndThisMachinesMacToLicencePage()
+        {
+            using var host = new DriverHost();
+
+            DriverHost.WaitFor(() => host.WizardValue("LicenseStatus") != null);
+
+            Assert.Matches("^\"Trial active — 1(20|19) minutes remaining\"$", host.WizardValue("LicenseStatus"));
+            string mac = CrestronEthernetHelper.GetEthernetParameter(CrestronEthernetHelper.ETHERNET_PARAMETER_TO_GET.GET_MAC_ADDRESS, 0);
+            Assert.NotEqual("", mac);
+            Assert.Equal("\"" + mac + "\"", host.WizardValue("ProcessorMac"));
+            Assert.Equal("false", host.WizardValue("CheckLicense"));
+        }
+
+        [Fact]
+        public void CloudAuthStep_RefusesAnEmptyUsernameThenAnEmptyPassword()
+        {
+            using var host = new DriverHost();
+
+            var errors = host.Wizard.ApplyStep("CloudAuth", DriverHost.Values(("Username", ""), ("Password", "")));
+            Assert.Equal("Email address is required", Assert.Single(errors.FieldErrors).Value);
+
+            errors = host.Wizard.ApplyStep("CloudAuth", DriverHost.Values(("Username", "owner@example.com"), ("Password", "")));
+            Assert.Equal("Password is required", errors.FieldErrors["Password"]);
+
+            Assert.Null(host.Wizard.ApplyStep("License", DriverHost.Values()));
+        }
+
+        [Fact]
+        public void DebugLogToggle_WritesItsFileOnlyWhileOn()
+        {
+            using var host = new DriverHost();
+            string file = Path.Combine(DriverHost.LicenseFolder, "debug.log");
+
+            host.Wizard.ApplyAll(DriverHost.Values(("EnableDebugLog", true)));
+            string text = File.ReadAllText(file);
+            Assert.Contains("[INFO] Schlage: Debug file logging ENABLED", text);
+            Assert.Contains("[INFO] Schlage: ApplyAll — credentials missing", text);
+
+            host.Wizard.ApplyAll(DriverHost.Values(("EnableDebugLog", false)));
+            text = File.ReadAllText(file);
+            Assert.Contains("Debug file logging DISABLED", text);
+
+            host.Wizard.ApplyAll(DriverHost.Values(("PollingInterval", 60)));
+            Assert.Equal(text, File.ReadAllText(file));
+        }
+    }
+}
