@@ -16,7 +16,8 @@ namespace Tests
 {
     /// <summary>
     /// Starts the driver through its start class, as Crestron Home does, on a fresh install (the
-    /// driver's licence folder absent), and keeps what it logs. Its licence API is a refusing
+    /// driver's licence folder absent), and keeps what it logs and the property values its
+    /// entities push. Its licence API is a refusing
     /// listener of the test's own unless another URL is given.
     /// </summary>
     public sealed class DriverHost : IDisposable
@@ -32,11 +33,24 @@ namespace Tests
             if (Directory.Exists(LicenseFolder)) Directory.Delete(LicenseFolder, true);
             Root = DriverEntryPoint.Start(Assembly.Load("SchlageLockDriver"),
                 new DriverControllerLogger((id, level, message) => Log.Enqueue(message)));
+            Watch(Root.Entity);
         }
 
         public ConcurrentQueue<string> Log { get; } = new ConcurrentQueue<string>();
+
+        /// <summary>Each pushed value as "controllerId propertyId = value", in order.</summary>
+        public ConcurrentQueue<string> Pushes { get; } = new ConcurrentQueue<string>();
         public ConfigurableDriverEntity Root { get; }
         public DataDrivenConfigurationController Wizard => Root.ConfigurationController;
+
+        private void Watch(ReflectedAttributeDriverEntity entity)
+        {
+            entity.PropertyChanged += (e, id, value) => Pushes.Enqueue(e.ControllerId + " " + id + " = " + value);
+            entity.SubControllersAdded += added =>
+            {
+                foreach (var controller in added) Watch(controller.Entity);
+            };
+        }
 
         public static Dictionary<string, DriverEntityValue?> Values(params (string Key, object Value)[] pairs)
         {
