@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Crestron.SimplSharp;
 using Xunit;
 
@@ -51,6 +52,20 @@ namespace Tests
 
             host.Wizard.ApplyAll(DriverHost.Values(("PollingInterval", 60)));
             Assert.Equal(text, File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void DebugLogStep_PollingIntervalOutOfRange_FallsBackToTheDefault()
+        {
+            using var host = new DriverHost();
+
+            host.Wizard.ApplyStep("DebugLog", DriverHost.Values(("PollingInterval", 5000)));
+            host.Wizard.ApplyStep("License", DriverHost.Values());
+            Assert.EndsWith("polling=30s", host.Log.Last(l => l.StartsWith("Schlage: ApplyStep 'License'")));
+
+            host.Wizard.ApplyStep("DebugLog", DriverHost.Values(("PollingInterval", 120)));
+            host.Wizard.ApplyStep("License", DriverHost.Values());
+            Assert.EndsWith("polling=120s", host.Log.Last(l => l.StartsWith("Schlage: ApplyStep 'License'")));
         }
     }
 }

@@ -293,10 +293,8 @@ namespace SchlageLockDriver
             // Only initialize on the final "Apply" button (stepId == null) or DebugLog step
             if (stepId == null || stepId == "DebugLog")
             {
-                // Only the lower bound is enforced here. A value below 10 seconds falls back to
-                // the 30-second default, while values above MaxPollingIntervalSeconds pass through
-                // unchanged.
-                if (_pollingInterval < MinPollingIntervalSeconds)
+                // A value outside 10 to 300 seconds falls back to the 30-second default.
+                if (_pollingInterval < MinPollingIntervalSeconds || _pollingInterval > MaxPollingIntervalSeconds)
                     _pollingInterval = DefaultPollingIntervalSeconds;
 
                 ShutdownNonBlocking();
