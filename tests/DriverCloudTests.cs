@@ -150,6 +150,13 @@ namespace Tests
         }
 
         [Fact]
+        public void Battery_LevelTextLowIsReportedLow()
+        {
+            Assert.Equal("\"Low\"", _host.Get(Garage, "batteryInformation:state"));
+            Assert.Equal("\"Good\"", _host.Get(Front, "batteryInformation:state"));
+        }
+
+        [Fact]
         public void CheckLicense_Revoked_BlocksLockCommandsAndLeavesTheCloudLockAlone()
         {
             using var licenseApi = new LoopbackListener("{\"licensed\":false,\"message\":\"License revoked\"}");

@@ -670,8 +670,7 @@ namespace SchlageLockDriver
             // Battery
             var batteryLevel = ParseBatteryLevel(a.BatteryLevel);
             BatteryInformationLevel = batteryLevel;
-            // The state comes from the parsed level, e.g. "low" parses to 25, which counts as Good
-            // because it is above 15.
+            // The state comes from the parsed level, e.g. "low" parses to 15, which counts as Low.
             BatteryInformationState = MapBatteryState(batteryLevel);
             BatteryInformationBatterySize = BatteryInformationBatterySize.Aa; // Schlage locks use AA
             BatteryInformationBatteryCount = 4; // Most locks use 4 AAs
@@ -803,7 +802,7 @@ namespace SchlageLockDriver
             {
                 case "full": return 100;
                 case "good": return 75;
-                case "low": return 25;
+                case "low": return 15;
                 case "critical": return 5;
                 default: return 0;
             }
