@@ -159,14 +159,16 @@ namespace Tests
         [Fact]
         public void CheckLicense_Revoked_BlocksLockCommandsAndLeavesTheCloudLockAlone()
         {
-            using var licenseApi = new LoopbackListener("{\"licensed\":false,\"message\":\"License revoked\"}");
+            using var licenseApi = new LoopbackListener("{\"licensed\":false,\"message\":\"No licence.\"}");
             using var host = new DriverHost(licenseApi.Url);
+            ConnectedDriver.Connect(host);
+            Assert.True(licenseApi.Requests.TryTake(out _, 10000), "the check scheduled at start");
+            licenseApi.Answer = "{\"licensed\":false,\"message\":\"License revoked\"}";
 
             host.Wizard.ApplyAll(DriverHost.Values(("CheckLicense", true)));
-            DriverHost.WaitFor(() => host.WizardValue("LicenseStatus") == "\"License revoked. Contact support@renvenia.com.\"", 4);
+            DriverHost.WaitFor(() => host.WizardValue("LicenseStatus") == "\"License revoked. Contact support@renvenia.com.\"");
             Assert.Equal("false", host.WizardValue("CheckLicense"));
 
-            ConnectedDriver.Connect(host);
             _driver.Call(HttpMethod.Put, "/devices/lock-front", new { attributes = new { lockState = 0 } });
             Assert.Equal("\"TimedOut\"", host.Do(Front, "lock:lock"));
             Assert.Equal(0, CloudAttribute("lock-front", "lockState"));
