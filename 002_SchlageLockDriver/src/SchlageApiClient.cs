@@ -35,10 +35,7 @@ namespace SchlageLockDriver
         /// </summary>
         public bool LockDevice(string deviceId)
         {
-            return UpdateDeviceAttributes(deviceId, new SchlageDeviceUpdateRequest
-            {
-                Attributes = new SchlageDeviceUpdateAttributes { LockState = 1 }
-            });
+            return SetLockState(deviceId, 1);
         }
 
         /// <summary>
@@ -46,10 +43,7 @@ namespace SchlageLockDriver
         /// </summary>
         public bool UnlockDevice(string deviceId)
         {
-            return UpdateDeviceAttributes(deviceId, new SchlageDeviceUpdateRequest
-            {
-                Attributes = new SchlageDeviceUpdateAttributes { LockState = 0 }
-            });
+            return SetLockState(deviceId, 0);
         }
 
         public bool UpdateDeviceAttributes(string deviceId, SchlageDeviceUpdateRequest request)
@@ -57,9 +51,17 @@ namespace SchlageLockDriver
             return Change("PUT", "/devices/" + deviceId, request);
         }
 
+        private bool SetLockState(string deviceId, int lockState)
+        {
+            return UpdateDeviceAttributes(deviceId, new SchlageDeviceUpdateRequest
+            {
+                Attributes = new SchlageDeviceUpdateAttributes { LockState = lockState }
+            });
+        }
+
         public bool SetDeviceName(string deviceId, string name)
         {
-            return Change("PUT", "/devices/" + deviceId, new SchlageDeviceUpdateRequest { Name = name });
+            return UpdateDeviceAttributes(deviceId, new SchlageDeviceUpdateRequest { Name = name });
         }
 
         public List<SchlageAccessCode> GetAccessCodes(string deviceId)
