@@ -73,13 +73,14 @@ namespace Tests
         }
 
         [Fact]
-        public void Lock_RefusedForAJammedLock_ClearsTheState()
+        public void LockAndUnlock_RefusedForAJammedLock_ClearTheStateAndReportTimedOut()
         {
             _driver.Call(HttpMethod.Put, "/devices/lock-garage", new { attributes = new { lockState = 2 } });
             DriverHost.WaitFor(() => _host.Get(Garage, "lock:state") == "\"Jammed\"");
             int start = _host.Pushes.Count;
 
-            Assert.Equal("\"None\"", _host.Do(Garage, "lock:lock"));
+            Assert.Equal("\"TimedOut\"", _host.Do(Garage, "lock:lock"));
+            Assert.Equal("\"TimedOut\"", _host.Do(Garage, "lock:unlock"));
 
             var states = _host.Pushes.Skip(start).Where(p => p.StartsWith(Garage + " lock:state = ")).ToList();
             int locking = states.IndexOf(Garage + " lock:state = \"Locking\"");

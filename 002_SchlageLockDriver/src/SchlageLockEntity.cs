@@ -191,8 +191,10 @@ namespace SchlageLockDriver
                 else
                 {
                     // A refused request leaves the real bolt position unknown, so state is cleared
-                    // until the next poll sets it.
+                    // until the next poll sets it, and the command reports the failure.
                     State = null;
+                    NotifyLockStateChanged();
+                    return LockErrorCode.TimedOut;
                 }
             }
             catch (Exception ex)
@@ -230,8 +232,10 @@ namespace SchlageLockDriver
                 }
                 else
                 {
-                    // State is cleared as in Lock until the next poll reports the position.
+                    // State is cleared and the failure reported as in Lock.
                     State = null;
+                    NotifyLockStateChanged();
+                    return LockErrorCode.TimedOut;
                 }
             }
             catch (Exception ex)
