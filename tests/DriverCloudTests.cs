@@ -127,15 +127,20 @@ namespace Tests
         [Fact]
         public void Users_AreAddedModifiedAndRemoved()
         {
-            var added = JObject.Parse(_host.Do(Front, "entryUserManagement:addUser", "Alice", "2468"));
+            var added = JObject.Parse(_host.Do(Front, "entryUserManagement:addUser", "Alice", "2468",
+                "{\"AccessType\":\"Temporary\",\"ValidityPeriod\":{\"Start\":\"1767225600\",\"End\":\"1767830400\"}}"));
             Assert.Equal("None", (string)added["Error"]);
             string id = (string)added["UserId"];
             Assert.Contains(_driver.Call(HttpMethod.Get, "/devices/lock-front/accesscodes"),
-                c => (string)c["accesscodeId"] == id && (string)c["accessCode"] == "2468");
+                c => (string)c["accesscodeId"] == id && (string)c["accessCode"] == "2468"
+                    && (string)c["scheduleType"] == "temporary" && (long)c["expirationSecs"] == 1767830400);
             Assert.Contains("{\"Id\":\"" + id + "\",\"Name\":\"Alice\"", _host.Get(Front, Users));
 
-            Assert.Equal("\"None\"", _host.Do(Front, "entryUserManagement:modifyUser", id, "Alicia"));
-            Assert.Contains("{\"Id\":\"" + id + "\",\"Name\":\"Alicia\"", _host.Get(Front, Users));
+            Assert.Equal("\"None\"", _host.Do(Front, "entryUserManagement:modifyUser", id, "Alicia", "1357", null, "false"));
+            Assert.Contains("{\"Id\":\"" + id + "\",\"Name\":\"Alicia\",\"Enabled\":false,\"Pin\":\"1357\"", _host.Get(Front, Users));
+            Assert.Contains(_driver.Call(HttpMethod.Get, "/devices/lock-front/accesscodes"),
+                c => (string)c["accesscodeId"] == id && (string)c["friendlyName"] == "Alicia" && (string)c["accessCode"] == "1357"
+                    && (bool)c["disabled"] && (string)c["scheduleType"] == "temporary");
 
             Assert.Equal("\"None\"", _host.Do(Front, "entryUserManagement:removeUser", id));
             Assert.DoesNotContain(id, _host.Get(Front, Users));

@@ -142,7 +142,7 @@ namespace SchlageLockDriver.Definitions
         public string Name { get; set; }
         public bool? Enabled { get; set; }
         public string Pin { get; set; }
-        public EntryUserManagementSchedule Schedule { get; }
+        public EntryUserManagementSchedule Schedule { get; set; }
     }
 
     public enum EntryUserManagementErrorCode

@@ -79,6 +79,15 @@ namespace SchlageLockDriver
         }
 
         /// <summary>
+        /// Replaces an access code's PIN, name, enabled flag and schedule. False when the lock does
+        /// not hold it or refuses the change, as for a create.
+        /// </summary>
+        public bool UpdateAccessCode(string deviceId, string accessCodeId, SchlageAccessCodeRequest request)
+        {
+            return Change("PUT", "/devices/" + deviceId + "/accesscodes/" + accessCodeId, request);
+        }
+
+        /// <summary>
         /// Deletes an access code. False when the lock does not hold it.
         /// </summary>
         public bool DeleteAccessCode(string deviceId, string accessCodeId)

@@ -477,13 +477,11 @@ namespace SchlageLockDriver
                 {
                     AccessCode = pin,
                     FriendlyName = name ?? "User",
-                    ScheduleType = "always",
                     Notification = true,
                     Disabled = enabled.HasValue && !enabled.Value,
-                    AccessCodeLength = string.IsNullOrEmpty(pin) ? (int?)null : pin.Length,
-                    ActivationSecs = 0,
-                    ExpirationSecs = 0
+                    AccessCodeLength = string.IsNullOrEmpty(pin) ? (int?)null : pin.Length
                 };
+                SetSchedule(request, schedule);
 
                 var success = _api.CreateAccessCode(_device.DeviceId, request);
                 if (!success)
@@ -595,9 +593,35 @@ namespace SchlageLockDriver
                 if (!_users.TryGetValue(userId, out var user))
                     return EntryUserManagementErrorCode.UserNotFound;
 
-                // An empty name or a null enabled leaves that field as it was.
+                // An empty name or PIN, or a null schedule or enabled, leaves that field as it
+                // was. The whole code is sent to the lock, and the registry changes only once the
+                // lock has taken it.
+                var request = new SchlageAccessCodeRequest
+                {
+                    AccessCode = string.IsNullOrEmpty(pin) ? user.Pin : pin,
+                    FriendlyName = string.IsNullOrEmpty(name) ? user.Name : name,
+                    Notification = true,
+                    Disabled = !(enabled ?? user.Enabled ?? true)
+                };
+                request.AccessCodeLength = request.AccessCode?.Length;
+                SetSchedule(request, schedule ?? user.Schedule);
+                try
+                {
+                    if (!_api.UpdateAccessCode(_device.DeviceId, userId, request))
+                        return EntryUserManagementErrorCode.Other;
+                }
+                catch (Exception ex)
+                {
+                    _log($"[SchlageLock] ModifyUser error: {ex.Message}");
+                    return EntryUserManagementErrorCode.Other;
+                }
+
                 if (!string.IsNullOrEmpty(name))
                     user.Name = name;
+                if (!string.IsNullOrEmpty(pin))
+                    user.Pin = pin;
+                if (schedule != null)
+                    user.Schedule = schedule;
                 if (enabled.HasValue)
                     user.Enabled = enabled;
 
@@ -838,6 +862,18 @@ namespace SchlageLockDriver
                 case "be459": return "Schlage Connect Smart Deadbolt";
                 default: return $"Schlage Lock ({deviceTypeId})";
             }
+        }
+
+        /// <summary>
+        /// Sets a code's schedule in the form RefreshAccessCodes reads back: a temporary
+        /// schedule's validity period holds the activation and expiration seconds.
+        /// </summary>
+        private static void SetSchedule(SchlageAccessCodeRequest request, EntryUserManagementSchedule schedule)
+        {
+            bool temporary = schedule != null && schedule.AccessType == EntryUserManagementAccessType.Temporary;
+            request.ScheduleType = temporary ? "temporary" : "always";
+            request.ActivationSecs = temporary ? long.Parse(schedule.ValidityPeriod.Start) : 0;
+            request.ExpirationSecs = temporary ? long.Parse(schedule.ValidityPeriod.End) : 0;
         }
 
         internal void RefreshAccessCodes()

@@ -1,6 +1,7 @@
-// Stand-in for the Schlage cloud and its sign-in: not the real service. It serves the calls in
-// shared/schlage-cloud-api.md on loopback, with one account and its locks held in memory, seeded
-// from a JSON file.
+// Stand-in for the Schlage cloud and its sign-in: not the real service. On loopback, it serves
+// the calls in shared/schlage-cloud-api.md and one more, PUT
+// /devices/{deviceId}/accesscodes/{accesscodeId} (200 the changed code; 400 and 404 as for a new
+// one), with one account and its locks held in memory, seeded from a JSON file.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -115,15 +116,15 @@ namespace SchlageCloud
                 return (200, codes.DeepClone());
             if (parts.Length == 3 && method == "POST")
                 return AddAccessCode(codes, JObject.Parse(body));
-            if (parts.Length == 4 && method == "DELETE")
-            {
-                JToken code = codes.FirstOrDefault(c => c.Value<string>("accesscodeId") == parts[3]);
-                if (code == null)
-                    return (404, Message("Unknown access code " + parts[3] + "."));
-                code.Remove();
-                return (204, null);
-            }
-            return (404, Message("Not found."));
+            if (parts.Length != 4 || (method != "DELETE" && method != "PUT"))
+                return (404, Message("Not found."));
+            JToken code = codes.FirstOrDefault(c => c.Value<string>("accesscodeId") == parts[3]);
+            if (code == null)
+                return (404, Message("Unknown access code " + parts[3] + "."));
+            if (method == "PUT")
+                return ReplaceAccessCode(code, JObject.Parse(body));
+            code.Remove();
+            return (204, null);
         }
 
         private (int, JToken) Login(JObject body)
@@ -181,6 +182,19 @@ namespace SchlageCloud
             body["accesscodeId"] = Guid.NewGuid().ToString();
             codes.Add(body);
             return (201, body.DeepClone());
+        }
+
+        /// <summary>
+        /// Replaces a code's PIN, name, enabled flag and schedule, keeping its id.
+        /// </summary>
+        private static (int, JToken) ReplaceAccessCode(JToken code, JObject body)
+        {
+            if (!Regex.IsMatch(body.Value<string>("accessCode") ?? "", "^[0-9]{4,8}$"))
+                return (400, Message("The access code must be 4 to 8 digits."));
+
+            body["accesscodeId"] = code["accesscodeId"];
+            code.Replace(body);
+            return (200, body.DeepClone());
         }
 
         private static JObject Message(string text)
