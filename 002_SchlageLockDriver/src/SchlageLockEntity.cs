@@ -493,7 +493,7 @@ namespace SchlageLockDriver
                 // insertion rank.
                 HashSet<string> existingScheduleIds;
                 // If RefreshAccessCodes fails it swallows the error and leaves _users unchanged,
-                // so no id is new and the fallback below returns a guid the lock does not know.
+                // so no id is new and the add reports an error below.
                 lock (_userLock)
                 {
                     existingScheduleIds = new HashSet<string>(_users.Keys);
@@ -518,9 +518,9 @@ namespace SchlageLockDriver
                     }
                 }
 
-                // If the lock didn't report a new code, fall back to a fresh guid.
+                // Without a new code from the lock there is no id the lock knows to return.
                 if (newUserId == null)
-                    newUserId = Guid.NewGuid().ToString();
+                    return new EntryUserManagementAddUserResult(null, EntryUserManagementErrorCode.Other);
 
                 // The whole list is sent rather than a single-item update, because the refresh
                 // rebuilt the dictionary and earlier indexes may have shifted.
