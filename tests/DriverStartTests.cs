@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using Crestron.SimplSharp;
@@ -33,6 +34,31 @@ namespace Tests
             Assert.Equal("Password is required", errors.FieldErrors["Password"]);
 
             Assert.Null(host.Wizard.ApplyStep("License", DriverHost.Values()));
+        }
+
+        [Fact]
+        public void ApplyWhileConnecting_TheNewConnectWaitsForTheOneRunning()
+        {
+            string cloudUrl = Environment.GetEnvironmentVariable("SCHLAGE_API_URL");
+            using var slowCloud = new LoopbackListener("{\"accessToken\":\"t\",\"userId\":\"u\",\"expiresIn\":3600}") { DelayMs = 4000 };
+            Environment.SetEnvironmentVariable("SCHLAGE_API_URL", slowCloud.Url);
+            try
+            {
+                using var host = new DriverHost();
+                var credentials = DriverHost.Values(("Username", "owner@example.com"), ("Password", "front-door-2026"));
+                host.Wizard.ApplyAll(credentials);
+                DriverHost.WaitFor(() => host.Logged("Schlage: Authenticating..."));
+                host.Wizard.ApplyAll(credentials);
+
+                DriverHost.WaitFor(() => host.Log.Count(l => l == "Schlage: Authenticating...") == 2);
+                var log = host.Log.ToList();
+                // The first connect fails at discovery, on the sign-in answer, before the second signs in.
+                Assert.InRange(log.FindIndex(l => l.StartsWith("Schlage: Initialization error")), 0, log.LastIndexOf("Schlage: Authenticating..."));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SCHLAGE_API_URL", cloudUrl);
+            }
         }
 
         [Fact]

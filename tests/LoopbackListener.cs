@@ -4,13 +4,15 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Tests
 {
     /// <summary>
     /// A test's own HTTP listener on a free loopback port: answers every request with the JSON
-    /// that <see cref="Answer"/> holds and keeps the request bodies it was sent.
+    /// that <see cref="Answer"/> holds, after <see cref="DelayMs"/>, and keeps the request bodies
+    /// it was sent.
     /// </summary>
     public sealed class LoopbackListener : IDisposable
     {
@@ -27,6 +29,7 @@ namespace Tests
 
         public string Url { get; }
         public volatile string Answer;
+        public volatile int DelayMs;
         public BlockingCollection<string> Requests { get; } = new BlockingCollection<string>();
 
         public static int FreePort()
@@ -47,6 +50,7 @@ namespace Tests
                 catch (HttpListenerException) { return; }
                 catch (ObjectDisposedException) { return; }
                 Requests.Add(new StreamReader(context.Request.InputStream).ReadToEnd());
+                Thread.Sleep(DelayMs);
                 byte[] data = Encoding.UTF8.GetBytes(Answer);
                 context.Response.ContentType = "application/json";
                 context.Response.OutputStream.Write(data, 0, data.Length);

@@ -38,6 +38,8 @@ namespace SchlageLockDriver
         private volatile bool _isInitializing;
         private bool _initialized;
         private readonly object _initLock = new object();
+        // Held by a connect or a refresh for its whole run, so no two of them ever overlap.
+        private readonly object _connectLock = new object();
 
         // Device entities keyed by lock deviceId
         private readonly Dictionary<string, SchlageLockEntity> _lockEntities = new Dictionary<string, SchlageLockEntity>();
@@ -102,8 +104,11 @@ namespace SchlageLockDriver
                 try
                 {
                     // Preserve existing entities (and their in-memory access codes) — just re-poll for fresh state
-                    Discover();
-                    RegisterChildDevices();
+                    lock (_connectLock)
+                    {
+                        Discover();
+                        RegisterChildDevices();
+                    }
                 }
                 catch (Exception e)
                 {
@@ -391,7 +396,8 @@ namespace SchlageLockDriver
             if (timer != null) { try { timer.Stop(); } catch { } }
 
             // The flag is reset so the new attempt is not skipped by a stale value. An attempt
-            // that is still running on another thread, however, is not stopped by this.
+            // that is still running on another thread is not stopped by this; the new one waits
+            // for it to end.
             lock (_initLock) { _isInitializing = false; }
 
             Log("Schlage: Scheduling cloud connection in 5 seconds...");
@@ -427,6 +433,7 @@ namespace SchlageLockDriver
                 _isInitializing = true;
             }
 
+            Monitor.Enter(_connectLock);
             try
             {
                 Log("Schlage Lock Driver: Connecting to Schlage cloud...");
@@ -496,6 +503,7 @@ namespace SchlageLockDriver
                 // The flag is always cleared, including on the early returns inside the try, so a
                 // later attempt is never blocked.
                 lock (_initLock) { _isInitializing = false; }
+                Monitor.Exit(_connectLock);
             }
         }
 
@@ -548,7 +556,7 @@ namespace SchlageLockDriver
                     // Access codes are fetched once, when the entity is created. Re-discovery
                     // keeps the existing entity and therefore its loaded codes.
                     lockEntity.RefreshAccessCodes();
-                    _lockEntities[lockDevice.DeviceId] = lockEntity;
+                    lock (_lockEntities) { _lockEntities[lockDevice.DeviceId] = lockEntity; }
                     Log("Schlage: Discovered lock '" + (lockDevice.Name ?? lockDevice.DeviceId) + "' (" + (lockDevice.ModelName ?? "unknown model") + ")");
                 }
             }
@@ -677,9 +685,15 @@ namespace SchlageLockDriver
                 foreach (var lockDevice in locks)
                 {
                     if (_shutdownRequested) return;
-                    SchlageLockEntity lockEntity;
-                    if (!string.IsNullOrEmpty(lockDevice.DeviceId) &&
-                        _lockEntities.TryGetValue(lockDevice.DeviceId, out lockEntity))
+                    SchlageLockEntity lockEntity = null;
+                    bool known;
+                    // The lookup is locked against a refresh or shutdown changing the dictionary.
+                    lock (_lockEntities)
+                    {
+                        known = !string.IsNullOrEmpty(lockDevice.DeviceId) &&
+                            _lockEntities.TryGetValue(lockDevice.DeviceId, out lockEntity);
+                    }
+                    if (known)
                     {
                         lockEntity.UpdateFromPoll(lockDevice);
                     }
@@ -716,7 +730,7 @@ namespace SchlageLockDriver
 
                 // Dropping the entities discards their in-memory access codes, which is why
                 // ApplyAll avoids reconnecting when nothing changed.
-                _lockEntities.Clear();
+                lock (_lockEntities) { _lockEntities.Clear(); }
                 _initialized = false;
                 Log("Schlage: Driver disconnected (non-blocking).");
             }
