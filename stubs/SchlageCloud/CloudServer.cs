@@ -115,14 +115,14 @@ namespace SchlageCloud
             if (parts.Length == 3 && method == "GET")
                 return (200, codes.DeepClone());
             if (parts.Length == 3 && method == "POST")
-                return AddAccessCode(codes, JObject.Parse(body));
+                return StoreAccessCode(codes, null, JObject.Parse(body));
             if (parts.Length != 4 || (method != "DELETE" && method != "PUT"))
                 return (404, Message("Not found."));
             JToken code = codes.FirstOrDefault(c => c.Value<string>("accesscodeId") == parts[3]);
             if (code == null)
                 return (404, Message("Unknown access code " + parts[3] + "."));
             if (method == "PUT")
-                return ReplaceAccessCode(code, JObject.Parse(body));
+                return StoreAccessCode(codes, code, JObject.Parse(body));
             code.Remove();
             return (204, null);
         }
@@ -174,27 +174,21 @@ namespace SchlageCloud
             return (200, device.DeepClone());
         }
 
-        private static (int, JToken) AddAccessCode(JArray codes, JObject body)
-        {
-            if (!Regex.IsMatch(body.Value<string>("accessCode") ?? "", "^[0-9]{4,8}$"))
-                return (400, Message("The access code must be 4 to 8 digits."));
-
-            body["accesscodeId"] = Guid.NewGuid().ToString();
-            codes.Add(body);
-            return (201, body.DeepClone());
-        }
-
         /// <summary>
-        /// Replaces a code's PIN, name, enabled flag and schedule, keeping its id.
+        /// Adds a new code under a new id (201), or replaces an existing one's PIN, name, enabled
+        /// flag and schedule, keeping its id (200).
         /// </summary>
-        private static (int, JToken) ReplaceAccessCode(JToken code, JObject body)
+        private static (int, JToken) StoreAccessCode(JArray codes, JToken existing, JObject body)
         {
             if (!Regex.IsMatch(body.Value<string>("accessCode") ?? "", "^[0-9]{4,8}$"))
                 return (400, Message("The access code must be 4 to 8 digits."));
 
-            body["accesscodeId"] = code["accesscodeId"];
-            code.Replace(body);
-            return (200, body.DeepClone());
+            body["accesscodeId"] = existing?["accesscodeId"] ?? Guid.NewGuid().ToString();
+            if (existing == null)
+                codes.Add(body);
+            else
+                existing.Replace(body);
+            return (existing == null ? 201 : 200, body.DeepClone());
         }
 
         private static JObject Message(string text)
