@@ -686,14 +686,13 @@ namespace SchlageLockDriver
                 {
                     if (_shutdownRequested) return;
                     SchlageLockEntity lockEntity = null;
-                    bool known;
                     // The lookup is locked against a refresh or shutdown changing the dictionary.
                     lock (_lockEntities)
                     {
-                        known = !string.IsNullOrEmpty(lockDevice.DeviceId) &&
+                        if (!string.IsNullOrEmpty(lockDevice.DeviceId))
                             _lockEntities.TryGetValue(lockDevice.DeviceId, out lockEntity);
                     }
-                    if (known)
+                    if (lockEntity != null)
                     {
                         lockEntity.UpdateFromPoll(lockDevice);
                     }
