@@ -127,14 +127,14 @@ namespace SchlageLockDriver
         {
             NotifyPropertyChanged(
                 "onlineIndicator:isOnline",
-                new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(OnlineIndicatorIsOnline));
+                new DriverEntityValue(OnlineIndicatorIsOnline));
         }
 
         private void NotifyReadyChanged()
         {
             NotifyPropertyChanged(
                 "readyIndicator:isReady",
-                new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(ReadyIndicatorIsReady));
+                new DriverEntityValue(ReadyIndicatorIsReady));
         }
 
         #endregion
@@ -149,7 +149,7 @@ namespace SchlageLockDriver
         private ConfigurationItemErrors ApplyConfigurationItems(
             DataDrivenConfigurationController.ApplyConfigurationAction action,
             string stepId,
-            IDictionary<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue?> values)
+            IDictionary<string, DriverEntityValue?> values)
         {
             try
             {
@@ -183,7 +183,7 @@ namespace SchlageLockDriver
         /// repeat Apply with the same values leaves a running connection and its lock entities
         /// untouched.
         /// </summary>
-        private ConfigurationItemErrors HandleApplyAll(IDictionary<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue?> values)
+        private ConfigurationItemErrors HandleApplyAll(IDictionary<string, DriverEntityValue?> values)
         {
             // Snapshot current credentials before reading new ones so we can detect actual changes
             string prevUsername = _username;
@@ -192,7 +192,7 @@ namespace SchlageLockDriver
 
             ExtractConfigValues(values);
 
-            Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue? checkLicenseVal;
+            DriverEntityValue? checkLicenseVal;
             // The license check runs on a pool thread so a slow cloud round trip cannot block the
             // wizard's apply call. Failures are discarded, and the outcome arrives later through
             // LicenseChanged.
@@ -255,7 +255,7 @@ namespace SchlageLockDriver
         /// which is the last step the wizard submits.
         /// </summary>
         private ConfigurationItemErrors HandleApplyStep(string stepId,
-            IDictionary<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue?> values)
+            IDictionary<string, DriverEntityValue?> values)
         {
             ExtractConfigValues(values);
             Log(string.Format("Schlage: ApplyStep '{0}' — username='{1}', polling={2}s", stepId, _username, _pollingInterval));
@@ -266,7 +266,7 @@ namespace SchlageLockDriver
                 ScheduleLicenseUiUpdate();
             }
 
-            Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue? checkLicenseVal;
+            DriverEntityValue? checkLicenseVal;
             if (values.TryGetValue("CheckLicense", out checkLicenseVal) && checkLicenseVal.HasValue && _license != null)
             {
                 bool doCheck = false;
@@ -314,7 +314,7 @@ namespace SchlageLockDriver
         /// non-empty values, so pages that submit those keys blank keep the earlier credentials. A
         /// missing key leaves its field as it was.
         /// </summary>
-        private void ExtractConfigValues(IDictionary<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue?> values)
+        private void ExtractConfigValues(IDictionary<string, DriverEntityValue?> values)
         {
             // Diagnostic: list every key the Home wizard handed us so we can see exactly what keys the Configure UI submits
             var keyList = new System.Collections.Generic.List<string>();
@@ -322,7 +322,7 @@ namespace SchlageLockDriver
                 keyList.Add(k);
             Log("Schlage: Config keys received: [" + string.Join(", ", keyList.ToArray()) + "]");
 
-            Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue? val;
+            DriverEntityValue? val;
             if (values.TryGetValue("Username", out val) && val.HasValue)
             {
                 string v = val.Value.GetValue<string>();
@@ -375,7 +375,7 @@ namespace SchlageLockDriver
         /// Clearing a credential leaves the other field as it was and always tears down the
         /// connection, even when neither key is present.
         /// </summary>
-        private void HandleClearValues(IDictionary<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue?> values)
+        private void HandleClearValues(IDictionary<string, DriverEntityValue?> values)
         {
             if (values.ContainsKey("Username")) _username = string.Empty;
             if (values.ContainsKey("Password")) _password = string.Empty;
@@ -966,15 +966,15 @@ namespace SchlageLockDriver
 
                 string mac = _processorMac ?? string.Empty;
 
-                var updates = new List<KeyValuePair<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue?>>();
-                updates.Add(new KeyValuePair<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue?>(
-                    "LicenseStatus", new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(licenseStatus)));
-                updates.Add(new KeyValuePair<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue?>(
-                    "ProcessorMac", new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(mac)));
+                var updates = new List<KeyValuePair<string, DriverEntityValue?>>();
+                updates.Add(new KeyValuePair<string, DriverEntityValue?>(
+                    "LicenseStatus", new DriverEntityValue(licenseStatus)));
+                updates.Add(new KeyValuePair<string, DriverEntityValue?>(
+                    "ProcessorMac", new DriverEntityValue(mac)));
                 // CheckLicense is reset to false each time, so the wizard checkbox acts as a
                 // one-shot trigger instead of requesting a cloud check on every apply.
-                updates.Add(new KeyValuePair<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue?>(
-                    "CheckLicense", new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(false)));
+                updates.Add(new KeyValuePair<string, DriverEntityValue?>(
+                    "CheckLicense", new DriverEntityValue(false)));
 
                 if (ConfigurationController != null)
                 {
