@@ -317,10 +317,7 @@ namespace SchlageLockDriver
         private void ExtractConfigValues(IDictionary<string, DriverEntityValue?> values)
         {
             // Diagnostic: list every key the Home wizard handed us so we can see exactly what keys the Configure UI submits
-            var keyList = new System.Collections.Generic.List<string>();
-            foreach (var k in values.Keys)
-                keyList.Add(k);
-            Log("Schlage: Config keys received: [" + string.Join(", ", keyList.ToArray()) + "]");
+            Log("Schlage: Config keys received: [" + string.Join(", ", values.Keys) + "]");
 
             DriverEntityValue? val;
             if (values.TryGetValue("Username", out val) && val.HasValue)
@@ -357,10 +354,10 @@ namespace SchlageLockDriver
                 // written before Disable so that it still reaches the file.
                 if (v && !DebugFileLogger.IsEnabled)
                 {
-                    string logDir = "/user/Data/ThirdParty/RenveNia/schlage-lock-driver/debug.log";
-                    DebugFileLogger.Enable(logDir);
+                    string logPath = "/user/Data/ThirdParty/RenveNia/schlage-lock-driver/debug.log";
+                    DebugFileLogger.Enable(logPath);
                     // Use Log() so the entry appears in both the driver log and the new file
-                    Log("Schlage: Debug file logging ENABLED via wizard checkbox - target path " + logDir);
+                    Log("Schlage: Debug file logging ENABLED via wizard checkbox - target path " + logPath);
                 }
                 else if (!v && DebugFileLogger.IsEnabled)
                 {
