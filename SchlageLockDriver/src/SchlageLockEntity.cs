@@ -491,12 +491,12 @@ namespace SchlageLockDriver
                 // Afterward, the added code is whichever NEW id the lock reports. This ties
                 // the registry to the actual created code rather than to the dictionary's
                 // insertion rank.
-                HashSet<string> existingScheduleIds;
+                HashSet<string> existingUserIds;
                 // If RefreshAccessCodes fails it swallows the error and leaves _users unchanged,
                 // so no id is new and the add reports an error below.
                 lock (_userLock)
                 {
-                    existingScheduleIds = new HashSet<string>(_users.Keys);
+                    existingUserIds = new HashSet<string>(_users.Keys);
                 }
 
                 // Refresh access codes from the lock to get the new one
@@ -510,7 +510,7 @@ namespace SchlageLockDriver
                     // moment, the first in dictionary enumeration order is taken.
                     foreach (var kvp in _users)
                     {
-                        if (!existingScheduleIds.Contains(kvp.Key))
+                        if (!existingUserIds.Contains(kvp.Key))
                         {
                             newUserId = kvp.Key;
                             break;
