@@ -782,7 +782,7 @@ namespace SchlageLockDriver
                 foreach (var kvp in DeviceInformationSystemComponentVersions)
                     componentValues[kvp.Key] = new DriverEntityValue(kvp.Value);
                 SafeNotify("deviceInformation:systemComponentVersions",
-                    new DriverEntityValue((IEnumerable<KeyValuePair<string, DriverEntityValue>>)componentValues));
+                    new DriverEntityValue(componentValues));
             }
 
             SafeNotify("entryUserManagement:pinRange", new DriverEntityValue(EntryUserManagementPinRange));
